@@ -10,6 +10,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Threading;
 using System.Security.Cryptography;
+using ExtractLibrary;
 
 
 namespace listviewQ

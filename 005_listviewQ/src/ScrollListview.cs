@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Drawing;
 using System.Net.Http;
+using ExtractLibrary;
 
 namespace listviewQ
 {

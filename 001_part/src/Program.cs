@@ -26,6 +26,7 @@ class Program
         string sourceDir = args[0];
         string destDir = args[1];
         CopyAllFiles(sourceDir, destDir);
+        Application.Run(new SummaryForm($"Files copied: {fileCount}\nFolders created: {folderCount}"));
     }
 
     private static void CopyAllFiles(string sourceDir, string destDir)
@@ -52,6 +53,7 @@ class Program
                 // Overwrites existing destination files; a failure on one file is swallowed and
                 // the loop continues.
                 File.Copy(sourceFile, destFile, true);
+                fileCount++;
             }
             catch (Exception ex)
             {
@@ -60,10 +62,6 @@ class Program
                     File.AppendAllText(@"C:\Users\sampleuser\Desktop\log.txt", "Failed to copy " + sourceFile + ": " + ex.Message + Environment.NewLine);
                 }
             }
-
-            // Counts every file attempted, including ones whose copy failed, so this is not a
-            // count of successful copies.
-            fileCount++;
         }
 
         // Recursively copy all subdirectories

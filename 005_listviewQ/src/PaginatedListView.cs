@@ -86,7 +86,6 @@ namespace listviewQ
 
         private void DrawTabHeader(object sender, DrawItemEventArgs e)
         {
-                MessageBox.Show("c");
                 Graphics g = e.Graphics;
                 Rectangle tabRect = ((TabControl)sender).GetTabRect(e.Index);
                 string tabText = ((TabControl)sender).TabPages[e.Index].Text;
@@ -105,7 +104,6 @@ namespace listviewQ
             {
 
 
-            MessageBox.Show("r");
                 // DrawItem is raised only in an OwnerDraw mode, and a Fixed size mode gives every
                 // tab the 150x40 ItemSize.
                 tabControl.DrawMode = TabDrawMode.OwnerDrawFixed;
@@ -581,7 +579,7 @@ namespace listviewQ
 
                     // ImageList scales every image added to its ImageSize, so the size is set
                     // before the clones are added.
-                    globalImageList.ImageSize = new Size(newWidth, newHeight);
+                    (target == "green" ? globalImageListgr : globalImageList).ImageSize = new Size(newWidth, newHeight);
 
                     // Create once, reuse clones
                     Bitmap scaledAlphaMask = ComposeAlphaMaskSafe(baseImage, tagScale);
@@ -594,6 +592,10 @@ namespace listviewQ
                         if (target == "blue")
                         {
                             globalImageList.Images.Add(clone);
+                        }
+                        else if (target == "green")
+                        {
+                            globalImageListgr.Images.Add(clone);
                         }
                     }
                 }

@@ -170,21 +170,45 @@ namespace listviewQ
 
 		private void thumbPictureBox_MouseDown(object sender, MouseEventArgs e)
 		{
-
+			if (e.Button == MouseButtons.Left)
+			{
+				isDragging = true;
+				thumbPictureBox.Capture = true;
+				// Keeps the grab point within the thumb's height.
+				dragOffsetY = Math.Max(0, Math.Min(e.Y, thumbPictureBox.Height));
+				dragStartMousePos.Y = thumbPictureBox.Top;
+			}
 		}
 
 		private void thumbPictureBox_MouseMove(object sender, MouseEventArgs e)
 		{
+			if (!isDragging || scrollableRange <= 0)
+				return;
 
+			// e.Y is relative to the thumb, which moves with it: the distance from the grab point
+			// is added to the thumb's Top, within 0..thumbMaxTravel.
+			int top = Math.Max(0, Math.Min(dragStartMousePos.Y + e.Y - dragOffsetY, thumbMaxTravel));
+			if (top == dragStartMousePos.Y)
+				return;
+			dragStartMousePos.Y = top;
+			thumbPictureBox.Top = top;
+			// value is in content pixels, 0 to scrollableRange; the thumb at the bottom shows the
+			// end of the list.
+			value = (float)top / thumbMaxTravel * scrollableRange;
+			listView.Top = -(int)value;
 		}
 
 		private void thumbPictureBox_MouseUp(object sender, MouseEventArgs e)
 		{
+			isDragging = false;
+			thumbPictureBox.Capture = false;
 		}
 
 		public void ScrollToValue(float val)
 		{
-
+			value = Math.Max(0, Math.Min(val, scrollableRange));
+			listView.Top = -(int)value;
+			thumbPictureBox.Top = scrollableRange > 0 ? (int)(value / scrollableRange * thumbMaxTravel) : 0;
 		}
 
 		// Here we will use fast and simple  property Height

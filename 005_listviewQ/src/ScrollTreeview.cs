@@ -353,6 +353,10 @@ namespace listviewQ
 		// Additional methods you can call externally
 		public void ScrollToValue(float val)
 		{
+			// val is in content pixels; the tree, the thumb and value follow it within the range.
+			value = Math.Max(0, Math.Min(val, scrollableRange));
+			treeView.Top = -(int)value;
+			thumbPictureBox.Top = scrollableRange > 0 ? (int)(value / scrollableRange * thumbMaxTravel) : 0;
 		}
 
 		public int GetTreeContentHeight(TreeView treeView, int cont_extr)

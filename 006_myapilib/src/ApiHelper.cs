@@ -23,7 +23,7 @@ namespace my_api_lib
         {
             var myTask = Task.Run(async () =>
             {
-                string apiUrl = "http://203.0.113.10:5000/api/categories/formatted";
+                string apiUrl = (UseLocalHost ? "http://localhost:5000" : "http://203.0.113.10:5000") + "/api/categories/formatted";
 
                 HttpResponseMessage response = await _client.GetAsync(apiUrl);
                 return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : $"Error: {response.StatusCode}";
@@ -109,7 +109,7 @@ namespace my_api_lib
             {
                 try
                 {
-                    string url = "http://203.0.113.10:5000/api/records/fetch?tableName=" + Uri.EscapeDataString(tableName ?? "") + "&columnName=" + Uri.EscapeDataString(columnName ?? "");
+                    string url = (UseLocalHost ? "http://localhost:5000" : "http://203.0.113.10:5000") + "/api/records/fetch?tableName=" + Uri.EscapeDataString(tableName ?? "") + "&columnName=" + Uri.EscapeDataString(columnName ?? "");
                     HttpResponseMessage response = await _client.GetAsync(url);
 
                     if (response.IsSuccessStatusCode)

@@ -18,6 +18,7 @@ namespace LoginLibrary
         private int _downloadsLeft = 0;
         public int opened_product_id = -1;
         private bool IsLoggedIn;
+        public bool UseLocalHost = false;
 
         public class HttpClientHelper
         {
@@ -265,7 +266,7 @@ namespace LoginLibrary
                 string youremail = args[0];
                 string yourpass = args[1];
 
-                string url = "https://model-shop.example/account/loginCheck";
+                string url = (UseLocalHost ? "http://localhost:5000" : "https://model-shop.example") + "/account/loginCheck";
                 string urlencinput = URL_encoded(youremail, yourpass);
 
                 // Step 3: Perform Login
@@ -339,7 +340,7 @@ namespace LoginLibrary
         private async void PerformAuthenticatedRequest(HttpClientHelper clenthlp)
         {
 
-            string redirectedUrl = "https://model-shop.example/products/";
+            string redirectedUrl = (UseLocalHost ? "http://localhost:5000" : "https://model-shop.example") + "/products/";
             HttpResponseMessage response = await clenthlp._client.GetAsync(redirectedUrl);
             if (response.IsSuccessStatusCode)
             {

@@ -60,10 +60,13 @@ public class DownloadTests
         Assert.Contains("Category 1", extract.treeview_downloaded.Nodes.Cast<TreeNode>().Select(n => n.Text));
 
         Download(2, Good, Password);
+        Download(4, Good, Password); // images only: extracted, but not recorded for merging
+        Assert.True(File.Exists(Path.Combine(root, "out4", "oak", "studio.hdr")));
         Download(1, Good, Password);
         string[] records = File.ReadAllLines(Path.Combine(root, "product_data.csv"));
         Assert.Equal(new[] { "3", "1", "2" }, records.Where((line, i) => i % 3 == 0));
         Assert.Equal(new[] { "Category 1", Path.Combine(root, "out1") }, records.Skip(4).Take(2));
+        Assert.DoesNotContain("Category 4", extract.treeview_downloaded.Nodes.Cast<TreeNode>().Select(n => n.Text));
     }
 
     [Theory]

@@ -18,7 +18,7 @@ public class PartTests
         File.WriteAllText(Path.Combine(src, "sub", "deep", "c.txt"), "c");
         File.WriteAllText(Path.Combine(dst, "a.txt"), "old a");
         File.WriteAllText(Path.Combine(src, "d.txt"), "d");
-        // A dangling link in the destination makes this one copy fail: it is not counted.
+        // A dangling link in the destination makes this one copy fail: it is counted as not copied.
         System.Diagnostics.Process.Start("ln", $"-s /nonexistent/dir/d \"{Path.Combine(dst, "d.txt")}\"").WaitForExit();
 
         var main = typeof(SummaryForm).Assembly.GetType("Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
@@ -36,7 +36,7 @@ public class PartTests
         summary.Invoke(new MethodInvoker(summary.Close));
         Assert.True(run.Join(10000));
 
-        Assert.Equal("Files copied: 3\nFolders created: 2", text);
+        Assert.Equal("Files copied: 3\nFolders created: 2\nFiles not copied: 1", text);
         Assert.Equal("new a", File.ReadAllText(Path.Combine(dst, "a.txt")));
         Assert.Equal("c", File.ReadAllText(Path.Combine(dst, "sub", "deep", "c.txt")));
     }

@@ -6,6 +6,7 @@ class Program
 {
     private static int folderCount = 0;
     private static int fileCount = 0;
+    private static int failedCount = 0;
     private static bool test = false;
 
     [STAThread]
@@ -26,7 +27,7 @@ class Program
         string sourceDir = args[0];
         string destDir = args[1];
         CopyAllFiles(sourceDir, destDir);
-        Application.Run(new SummaryForm($"Files copied: {fileCount}\nFolders created: {folderCount}"));
+        Application.Run(new SummaryForm($"Files copied: {fileCount}\nFolders created: {folderCount}\nFiles not copied: {failedCount}"));
     }
 
     private static void CopyAllFiles(string sourceDir, string destDir)
@@ -50,13 +51,14 @@ class Program
             string destFile = Path.Combine(destDir, fileName);
             try
             {
-                // Overwrites existing destination files; a failure on one file is swallowed and
-                // the loop continues.
+                // Overwrites existing destination files; a failure on one file is counted for the
+                // summary and the loop continues.
                 File.Copy(sourceFile, destFile, true);
                 fileCount++;
             }
             catch (Exception ex)
             {
+                failedCount++;
                 if (test)
                 {
                     File.AppendAllText(@"C:\Users\sampleuser\Desktop\log.txt", "Failed to copy " + sourceFile + ": " + ex.Message + Environment.NewLine);

@@ -9,7 +9,9 @@ public class ApiHelperTests
     [Fact]
     public void CategoriesSchemaAndRecordsComeFromTheLocalServer()
     {
-        Assert.Equal("1;Furniture\n2;Lighting\n3;Textures", api.GetCategories().Result);
+        var categories = api.GetCategories();
+        Assert.False(categories.IsCompleted); // the caller's thread does not wait for the answer
+        Assert.Equal("1;Furniture\n2;Lighting\n3;Textures", categories.Result);
         Assert.Equal("[\"Furniture\", \"Lighting\", \"Textures\"]", api.GetRecordsByColumnAsync("categories", "name").Result);
         Assert.Equal("Error: BadRequest", api.GetRecordsByColumnAsync("categories", "nope").Result);
         Assert.Contains("CREATE TABLE products", api.PrintDatabaseSchema("schema").Result);
@@ -37,7 +39,7 @@ public class ApiHelperTests
     {
         Assert.Equal("{\"email\": \"nodownloads@example.com\", \"plan\": \"Basic\", \"expires\": \"2099-12-31\", \"downloads_left\": 0}",
             api.GetUserPlanInfo("nodownloads@example.com").Result);
-        Assert.Equal("User not found.", api.GetUserPlanInfo("nobody@example.com").Result);
+        Assert.Equal("Error: NotFound", api.GetUserPlanInfo("nobody@example.com").Result);
         Assert.Equal("Email is required.", api.GetUserPlanInfo("").Result);
     }
 }

@@ -28,7 +28,7 @@ namespace my_api_lib
                 HttpResponseMessage response = await _client.GetAsync(apiUrl);
                 return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : $"Error: {response.StatusCode}";
             });
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
 
@@ -49,7 +49,7 @@ namespace my_api_lib
                 HttpResponseMessage response = await _client.GetAsync(apiUrl);
                 return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : $"Error: {response.StatusCode}";
             });
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
 
@@ -88,7 +88,7 @@ namespace my_api_lib
 
             });
 
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
 
@@ -127,7 +127,7 @@ namespace my_api_lib
                     return "An error occurred: " + ex.Message;
                 }
             });
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
 
@@ -190,7 +190,7 @@ namespace my_api_lib
                 }
             });
 
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
 
@@ -211,10 +211,10 @@ namespace my_api_lib
 
                 HttpResponseMessage response = await _client.GetAsync(apiUrl);
 
-                var apiResponse = await response.Content.ReadAsStringAsync();
+                var apiResponse = response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : $"Error: {response.StatusCode}";
                 return apiResponse;
             });
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
             return result;
         }
     }

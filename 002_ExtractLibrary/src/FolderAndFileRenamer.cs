@@ -52,7 +52,7 @@ namespace ExtractLibrary
 
             // Failai
             var files = Directory.GetFiles(currentPath);
-            var existingFileNames = new HashSet<string>(directories.Select(d => Path.GetFileName(d)), StringComparer.OrdinalIgnoreCase);
+            var existingFileNames = new HashSet<string>(files.Select(f => Path.GetFileName(f)), StringComparer.OrdinalIgnoreCase);
             foreach (var file in files)
             {
                 var fileName = Path.GetFileName(file);

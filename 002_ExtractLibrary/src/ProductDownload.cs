@@ -47,12 +47,12 @@ namespace ExtractLibrary
 
                     using (Font font = new Font("Arial", 12, FontStyle.Bold))
                     using (Brush textBrush = new SolidBrush(Color.White))
-                    {
-                        StringFormat format = new StringFormat
+                    using (StringFormat format = new StringFormat
                         {
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
-                        };
+                        })
+                    {
                         g.DrawString("PRO", font, textBrush, rect, format);
                     }
                 }

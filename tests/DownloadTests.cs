@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ExtractLibrary;
 using Xunit;
@@ -15,31 +16,57 @@ public class DownloadTests
     readonly ExtractClass extract = new ExtractClass { UseLocalHost = true, treeview_downloaded = new TreeView() };
 
     /// <summary>
-    /// Clicks Download as a host does and waits for the async void handler to finish: an async
-    /// void method reports its end to the synchronization context it started on.
+    /// Clicks Download as a host does and waits for the async void handlers to finish: an async
+    /// void method reports its start and end to the synchronization context it started on. In a
+    /// window, what is posted runs on the window's thread under this context again, as under a
+    /// window's own context.
     /// </summary>
     sealed class Click : SynchronizationContext
     {
         readonly ManualResetEventSlim done = new ManualResetEventSlim();
-        public override void OperationCompleted() => done.Set();
+        int running;
+        Form window;
+        public static int OffThreadPaints;
+        public override void OperationStarted() => Interlocked.Increment(ref running);
+        public override void OperationCompleted() { if (Interlocked.Decrement(ref running) == 0) done.Set(); }
 
-        public static Button Run(ExtractClass extract, int productId, string email, string password, string category, string archive, string outDir, string csvDir, int filesize)
+        public override void Post(SendOrPostCallback d, object state)
         {
-            var button = new Button { Tag = productId };
-            button.Controls.Add(new ProgressBar());
+            if (window == null) { base.Post(d, state); return; }
+            window.BeginInvoke(new Action(() =>
+            {
+                var previous = Current;
+                SetSynchronizationContext(this);
+                try { d(state); }
+                finally { SetSynchronizationContext(previous); }
+            }));
+        }
+
+        public static Button Run(ExtractClass extract, int productId, string email, string password, string category, string archive, string outDir, string csvDir, int filesize, Form window = null)
+        {
+            Button button = null;
             var panel = new scroll_panel { ImageInfo = $"Product {productId}\nhttp://localhost:5000/download/{productId}\n{archive}\n{outDir}\nrenders" };
-            var click = new Click();
-            var previous = Current;
-            SetSynchronizationContext(click);
-            try { extract.ListView_MouseClick(button, null, new[] { email, password, "", category, csvDir }, filesize, panel); }
-            finally { SetSynchronizationContext(previous); }
+            var click = new Click { window = window };
+            Action start = () =>
+            {
+                button = new Button { Tag = productId };
+                var bar = new ProgressBar();
+                bar.Invalidated += (s, e) => { if (bar.InvokeRequired) Interlocked.Increment(ref OffThreadPaints); };
+                button.Controls.Add(bar);
+                window?.Controls.Add(button);
+                var previous = Current;
+                SetSynchronizationContext(click);
+                try { extract.ListView_MouseClick(button, null, new[] { email, password, "", category, csvDir }, filesize, panel); }
+                finally { SetSynchronizationContext(previous); }
+            };
+            if (window == null) start(); else window.Invoke(start);
             Assert.True(click.done.Wait(60000));
             return button;
         }
     }
 
-    Button Download(int productId, string email, string password, int filesize = 336) =>
-        Click.Run(extract, productId, email, password, "Category " + productId, Path.Combine(root, productId + ".zip"), Path.Combine(root, "out" + productId), root, filesize);
+    Button Download(int productId, string email, string password, int filesize = 336, Form window = null) =>
+        Click.Run(extract, productId, email, password, "Category " + productId, Path.Combine(root, productId + ".zip"), Path.Combine(root, "out" + productId), root, filesize, window);
 
     [Fact]
     public void GoodLoginExtractsRenamesAndRecordsOnce()
@@ -84,15 +111,48 @@ public class DownloadTests
     public void ListViewMouseClickLogAnswersForBothLibraries()
     {
         var login = new LoginLibrary.loginClass { UseLocalHost = true };
-        string info = $"Product 2\nhttp://localhost:5000/download/2\n{Path.Combine(root, "2.zip")}\n{Path.Combine(root, "out2")}";
-        var extractPanel = new scroll_panel { ImageInfo = info };
-        var loginPanel = new LoginLibrary.scroll_panel { ImageInfo = info };
+        string info = $"Product 2\nhttp://localhost:5000/download/2\n{Path.Combine(root, "2.zip")}\n";
+        var extractPanel = new scroll_panel { ImageInfo = info + Path.Combine(root, "out2") };
+        var loginPanel = new LoginLibrary.scroll_panel { ImageInfo = info + Path.Combine(root, "login2") };
 
         Assert.Equal("okok", extract.ListView_MouseClick_log(new Button(), new[] { Good, Password }, 0, extractPanel).Result);
         Assert.Equal("okok", login.ListView_MouseClick_log(new Button(), new[] { Good, Password }, 0, loginPanel).Result);
         Assert.Equal("Login failed or unauthorized.", extract.ListView_MouseClick_log(new Button(), new[] { Good, "wrong" }, 0, extractPanel).Result);
         Assert.Equal("Login failed or unauthorized.", login.ListView_MouseClick_log(new Button(), new[] { Good, "wrong" }, 0, loginPanel).Result);
         Assert.False(File.Exists(Path.Combine(root, "2.zip")));
+        // The archive is extracted before it is deleted.
+        Assert.Equal("modern armchair scene", File.ReadAllText(Path.Combine(root, "out2", "modern_armchair", "modern_armchair.max")));
+        Assert.Equal("modern armchair scene", File.ReadAllText(Path.Combine(root, "login2", "modern_armchair", "modern_armchair.max")));
+    }
+
+    [Fact]
+    public void DownloadsInAWindowShowTheirMessagesThroughIt()
+    {
+        var window = new Window();
+        Assert.Equal("Merge", Download(3, Good, Password, window: window.Form).Text);
+        Assert.Equal(0, Click.OffThreadPaints); // the progress bar is changed only on its own thread
+
+        // The logged path, clicked in the window: post-processing tells the expired user through it.
+        var login = new LoginLibrary.loginClass { UseLocalHost = true, formq = window.Form };
+        extract.formq = window.Form;
+        string info = $"Product 1\nhttp://localhost:5000/download/1\n{Path.Combine(root, "1.zip")}\n{Path.Combine(root, "out1")}";
+        string loginInfo = $"Product 1\nhttp://localhost:5000/download/1\n{Path.Combine(root, "login1.zip")}\n{Path.Combine(root, "login1")}";
+        var calls = window.Form.BeginInvoke(new Func<Task<string>[]>(() => new[] {
+            extract.ListView_MouseClick_log(new Button(), new[] { "expired@example.com", Password }, 0, new scroll_panel { ImageInfo = info }),
+            login.ListView_MouseClick_log(new Button(), new[] { "expired@example.com", Password }, 0, new LoginLibrary.scroll_panel { ImageInfo = loginInfo }) }));
+        Assert.True(calls.AsyncWaitHandle.WaitOne(10000)); // the window's thread is not held
+        Assert.True(Task.WaitAll((Task<string>[])window.Form.EndInvoke(calls), 30000));
+        Assert.Equal(new[] { "Error", "Error" }, window.Answered);
+        window.Form.Invoke(new MethodInvoker(window.Form.Close));
+    }
+
+    [Fact]
+    public void AnUnreadableDownloadAcceptedForMax2026IsReported()
+    {
+        extract.is_for_max2026 = true;
+        Button button = Download(1, "expired@example.com", Password);
+        Assert.Equal("Working...", button.Text);
+        Assert.Empty(Directory.GetFiles(Path.Combine(root, "out1"), "*", SearchOption.AllDirectories));
     }
 
     [Fact]

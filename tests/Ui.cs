@@ -15,3 +15,38 @@ static class Ui
 
     public static MouseEventArgs Left(int y) => new MouseEventArgs(MouseButtons.Left, 1, 0, y, 0);
 }
+
+/// <summary>
+/// A window whose message loop runs on its own thread, as the host's does. It answers each
+/// message box that opens on that thread, as a user would, and keeps their captions.
+/// </summary>
+sealed class Window
+{
+    public Form Form;
+    public readonly System.Collections.Generic.List<string> Answered = new System.Collections.Generic.List<string>();
+
+    public Window()
+    {
+        var shown = new System.Threading.ManualResetEventSlim();
+        var thread = new System.Threading.Thread(() =>
+        {
+            Form = new Form();
+            var timer = new Timer { Interval = 100, Enabled = true };
+            var seen = new System.Collections.Generic.HashSet<Form>();
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Form>(Application.OpenForms)))
+                {
+                    if (box == Form) continue;
+                    if (seen.Add(box)) lock (Answered) Answered.Add(box.Text);
+                    box.Close(); // again on the next tick if the box was not yet ready to close
+                }
+            };
+            Form.Shown += (s, e) => shown.Set();
+            Application.Run(Form);
+        }) { IsBackground = true };
+        thread.SetApartmentState(System.Threading.ApartmentState.STA);
+        thread.Start();
+        Assert.True(shown.Wait(10000));
+    }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -88,10 +89,9 @@ namespace LoginLibrary
 
 
         /// <summary>
-        /// Runs the login and then the download on thread-pool threads and blocks on each with
-        /// GetResult, so the method never actually awaits and the caller's thread stays blocked
-        /// until both finish. The login result string is discarded; the download runs whether or
-        /// not login succeeded.
+        /// Runs the login and then the download on thread-pool threads and awaits each without
+        /// coming back to the caller's context, so the caller's thread stays free to show the messages they send to it. The login result
+        /// string is discarded; the download runs whether or not login succeeded.
         /// </summary>
         public async Task<string> ListView_MouseClick_log(object? sender, string[] myargs, int filesize, scroll_panel pnl)
         {
@@ -107,7 +107,7 @@ namespace LoginLibrary
                 string result = await Main_login(myargs, httpClient_Hlp);
                 return result;
             });
-            my_task.GetAwaiter().GetResult();
+            await my_task.ConfigureAwait(false);
 
 
 
@@ -130,7 +130,7 @@ namespace LoginLibrary
                 return rsl;
             });
 
-            string result = myTask.GetAwaiter().GetResult();
+            string result = await myTask.ConfigureAwait(false);
 
             return result;
         }
@@ -153,6 +153,7 @@ namespace LoginLibrary
                 SetLoginStatus(false);
                 return "Login failed or unauthorized.";
             }
+            SetLoginStatus(true);
 
             process_post_download(outputDirectory);
 
@@ -270,16 +271,16 @@ namespace LoginLibrary
                 string urlencinput = URL_encoded(youremail, yourpass);
 
                 // Step 3: Perform Login
-                var formData = new StringContent(urlencinput, Encoding.UTF8, "application/x-www-form-urlencoded");
-                HttpResponseMessage response = await clienthlp._client.PostAsync(url, formData);
+                using var formData = new StringContent(urlencinput, Encoding.UTF8, "application/x-www-form-urlencoded");
+                using HttpResponseMessage response = await clienthlp._client.PostAsync(url, formData);
 
                 if (response.IsSuccessStatusCode)
                 {
 
                     result.AppendLine("Login successful!");
 
-                    // Not awaited because it is async void; it runs alongside the download, and an
-                    // exception thrown inside it does not reach this try block.
+                    // Not awaited because it is async void; it runs alongside the download and
+                    // reports its own errors.
                     PerformAuthenticatedRequest(clienthlp);
                 }
                 else
@@ -341,15 +342,22 @@ namespace LoginLibrary
         {
 
             string redirectedUrl = (UseLocalHost ? "http://localhost:5000" : "https://model-shop.example") + "/products/";
-            HttpResponseMessage response = await clenthlp._client.GetAsync(redirectedUrl);
-            if (response.IsSuccessStatusCode)
+            try
             {
-                string content = await response.Content.ReadAsStringAsync();
-                string shortenedString = content.Length > 20 ? content.Substring(0, 20) : content;
+                HttpResponseMessage response = await clenthlp._client.GetAsync(redirectedUrl);
+                if (response.IsSuccessStatusCode)
+                {
+                    string content = await response.Content.ReadAsStringAsync();
+                    string shortenedString = content.Length > 20 ? content.Substring(0, 20) : content;
+                }
+                else
+                {
+                    SafeMessageBox.Show(formq,"Error accessing " + redirectedUrl + ": " + response.StatusCode.ToString());
+                }
             }
-            else
+            catch (Exception ex)
             {
-                SafeMessageBox.Show(formq,"Error accessing " + redirectedUrl + ": " + response.StatusCode.ToString());
+                SafeMessageBox.Show(formq, "Error accessing " + redirectedUrl + ": " + ex.Message);
             }
         }
 
@@ -369,13 +377,29 @@ namespace LoginLibrary
                     return false;
                 }
             }
+            // A zip archive is extracted into the output folder, where post-processing looks for
+            // its files; entries that would land outside the folder are skipped.
+            try
+            {
+                using (ZipArchive archive = ZipFile.OpenRead(outputFilePath))
+                {
+                    string baseDirectory = Path.GetFullPath(outputDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    foreach (ZipArchiveEntry entry in archive.Entries)
+                    {
+                        string path = Path.GetFullPath(Path.Combine(outputDirectory, entry.FullName));
+                        if (entry.Name.Length == 0 || !path.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase)) continue;
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        entry.ExtractToFile(path, true);
+                    }
+                }
+            }
+            catch (InvalidDataException) { } // not an archive: post-processing finds no files
             return true;
         }
 
         private void process_post_download(string outputDirectory)
         {
-            // IsLoggedIn is only ever assigned false in the shown code, so once false this returns
-            // early for the rest of the object's life.
+            // IsLoggedIn is set once the server has not refused the login for this download.
             if (!IsLoggedIn) return; //  Skip processing due to failed login
 
 

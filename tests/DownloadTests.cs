@@ -16,37 +16,23 @@ public class DownloadTests
     readonly ExtractClass extract = new ExtractClass { UseLocalHost = true, treeview_downloaded = new TreeView() };
 
     /// <summary>
-    /// Clicks Download as a host does and waits for the async void handlers to finish: an async
-    /// void method reports its start and end to the synchronization context it started on. In a
-    /// window, what is posted runs on the window's thread under this context again, as under a
-    /// window's own context.
+    /// Clicks Download as a host does, in a window or not, and waits for the async void handlers
+    /// to finish: an async void method reports its start and end to the synchronization context it
+    /// started on.
     /// </summary>
-    sealed class Click : SynchronizationContext
+    sealed class Click : WindowContext
     {
         readonly ManualResetEventSlim done = new ManualResetEventSlim();
         int running;
-        Form window;
         public static int OffThreadPaints;
         public override void OperationStarted() => Interlocked.Increment(ref running);
         public override void OperationCompleted() { if (Interlocked.Decrement(ref running) == 0) done.Set(); }
-
-        public override void Post(SendOrPostCallback d, object state)
-        {
-            if (window == null) { base.Post(d, state); return; }
-            window.BeginInvoke(new Action(() =>
-            {
-                var previous = Current;
-                SetSynchronizationContext(this);
-                try { d(state); }
-                finally { SetSynchronizationContext(previous); }
-            }));
-        }
 
         public static Button Run(ExtractClass extract, int productId, string email, string password, string category, string archive, string outDir, string csvDir, int filesize, Form window = null)
         {
             Button button = null;
             var panel = new scroll_panel { ImageInfo = $"Product {productId}\nhttp://localhost:5000/download/{productId}\n{archive}\n{outDir}\nrenders" };
-            var click = new Click { window = window };
+            var click = new Click { Window = window };
             Action start = () =>
             {
                 button = new Button { Tag = productId };
@@ -54,10 +40,7 @@ public class DownloadTests
                 bar.Invalidated += (s, e) => { if (bar.InvokeRequired) Interlocked.Increment(ref OffThreadPaints); };
                 button.Controls.Add(bar);
                 window?.Controls.Add(button);
-                var previous = Current;
-                SetSynchronizationContext(click);
-                try { extract.ListView_MouseClick(button, null, new[] { email, password, "", category, csvDir }, filesize, panel); }
-                finally { SetSynchronizationContext(previous); }
+                click.Run(() => extract.ListView_MouseClick(button, null, new[] { email, password, "", category, csvDir }, filesize, panel));
             };
             if (window == null) start(); else window.Invoke(start);
             Assert.True(click.done.Wait(60000));

@@ -1,9 +1,11 @@
 using System.Drawing;
+using System.Threading.Tasks;
 using System.IO;
 using System.Windows.Forms;
 using listviewQ;
 using Xunit;
 
+[Collection("stub")]
 public class ListviewQTests
 {
     static Panel HostPanel(Form form)
@@ -74,6 +76,24 @@ public class ListviewQTests
     }
 
     [Fact]
+    public void ScrollTreeviewGrowsWithTheNodesOfAnExpandedChild()
+    {
+        using (var form = new Form { ClientSize = new Size(400, 300) })
+        {
+            var tree = new ScrollTreeview(HostPanel(form), Color.Gray, form.Font, new Point(0, 0), new Size(200, 200));
+            TreeNode root = tree.treeView.Nodes.Add("root");
+            TreeNode child = root.Nodes.Add("child");
+            child.Nodes.Add("a");
+            child.Nodes.Add("b");
+            tree.treeView.Nodes.Add("other");
+            form.Show();
+            root.Expand();
+            child.Expand();
+            Assert.Equal(5 * tree.treeView.ItemHeight + 9, tree.treeView.Height);
+        }
+    }
+
+    [Fact]
     public void ScrollListviewPanelsShowUpToACountAndGiveTheContentHeight()
     {
         using (var form = new Form { ClientSize = new Size(400, 300) })
@@ -140,5 +160,32 @@ public class ListviewQTests
             Assert.Equal(48, pages.globalImageListgr.Images.Count);
             Assert.Equal(new Size(10, 5), pages.globalImageListgr.ImageSize);
         }
+    }
+
+    [Fact]
+    public void ThumbnailLoadedInAWindowChangesTheTileOnItsThread()
+    {
+        var window = new Window();
+        var context = new WindowContext { Window = window.Form };
+        var image = new Panel { Size = new Size(100, 100) };
+        var button = new Button();
+        bool offThread = false;
+        image.BackgroundImageChanged += (s, e) => offThread |= image.InvokeRequired;
+        button.TextChanged += (s, e) => offThread |= button.InvokeRequired;
+        Task load = null;
+        window.Form.Invoke(new MethodInvoker(() =>
+        {
+            var tile = new Panel();
+            tile.Controls.Add(image);
+            tile.Controls.Add(button);
+            window.Form.Controls.Add(tile);
+            context.Run(() => load = new PaginatedListView().LoadImageFromUrlAsync("http://localhost:5000/images/1.png", null, tile, true, true));
+        }));
+        Assert.True(load.Wait(10000));
+        Assert.NotNull(image.BackgroundImage);
+        Assert.Equal("Merge", button.Text);
+        Assert.False(offThread);
+        Assert.Empty(window.Answered);
+        window.Form.Invoke(new MethodInvoker(window.Form.Close));
     }
 }

@@ -37,7 +37,7 @@ sealed class Window
             {
                 foreach (Form box in System.Linq.Enumerable.ToList(System.Linq.Enumerable.OfType<Form>(Application.OpenForms)))
                 {
-                    if (box == Form) continue;
+                    if (box == Form || box.InvokeRequired) continue; // another window's box
                     if (seen.Add(box)) lock (Answered) Answered.Add(box.Text);
                     box.Close(); // again on the next tick if the box was not yet ready to close
                 }
@@ -48,5 +48,28 @@ sealed class Window
         thread.SetApartmentState(System.Threading.ApartmentState.STA);
         thread.Start();
         Assert.True(shown.Wait(10000));
+    }
+}
+
+/// <summary>
+/// Posts to a window's thread and runs what it posts under itself again, as a window's own
+/// context does; with no window it posts to the thread pool.
+/// </summary>
+class WindowContext : System.Threading.SynchronizationContext
+{
+    public Form Window;
+
+    public override void Post(System.Threading.SendOrPostCallback d, object state)
+    {
+        if (Window == null) { base.Post(d, state); return; }
+        Window.BeginInvoke(new System.Action(() => Run(() => d(state))));
+    }
+
+    public void Run(System.Action action)
+    {
+        var previous = Current;
+        SetSynchronizationContext(this);
+        try { action(); }
+        finally { SetSynchronizationContext(previous); }
     }
 }

@@ -151,15 +151,15 @@ namespace listviewQ
             if (is_pro == 1)
                 {
 
-                Font tagFont = new Font("Courier New", 8.25f, FontStyle.Regular);
+                using Font tagFont = new Font("Courier New", 8.25f, FontStyle.Regular);
 
                 using (Graphics g = Graphics.FromImage(image))
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
 
-                    Brush whiteBrush = new SolidBrush(Color.White);
-                    Brush purpleBrush = new SolidBrush(Color.Purple);
+                    using Brush whiteBrush = new SolidBrush(Color.White);
+                    using Brush purpleBrush = new SolidBrush(Color.Purple);
 
                     string text = "PRO";
 
@@ -449,8 +449,9 @@ namespace listviewQ
                 {
                     
 
-                    // The new bitmaps replace the tag fields without disposing what they held
-                    // before. Dispose releases only the last pair.
+                    // The new bitmaps replace the tag fields, whose previous pair is disposed first.
+                    img_downloadbluetag?.Dispose();
+                    img_downloadgreetag?.Dispose();
                     img_downloadbluetag = ComposeAlphaMaskSafe(baseImageBlue, scale2);
                     img_downloadgreetag = ComposeAlphaMaskSafe(baseImageGreen, scale3);
 
@@ -534,12 +535,12 @@ namespace listviewQ
 
                     using (Font font = new Font("Arial", 7, FontStyle.Bold))
                     using (Brush textBrush = new SolidBrush(Color.White))
-                    {
-                        StringFormat format = new StringFormat
+                    using (StringFormat format = new StringFormat
                         {
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
-                        };
+                        })
+                    {
 
                         // Center text inside pill (also shifted)
                         g.DrawString("PRO", font, textBrush, rect.X + 14, rect.Y + 9, format);
@@ -582,7 +583,7 @@ namespace listviewQ
                     (target == "green" ? globalImageListgr : globalImageList).ImageSize = new Size(newWidth, newHeight);
 
                     // Create once, reuse clones
-                    Bitmap scaledAlphaMask = ComposeAlphaMaskSafe(baseImage, tagScale);
+                    using Bitmap scaledAlphaMask = ComposeAlphaMaskSafe(baseImage, tagScale);
 
                     // 48 matches the default slot count of InitializeImageList. Each slot gets its
                     // own clone, so disposing one entry leaves the others intact.
@@ -636,7 +637,7 @@ namespace listviewQ
             try
             {
                 
-                imageData = await SharedHttpClient.GetByteArrayAsync(url).ConfigureAwait(false);
+                imageData = await SharedHttpClient.GetByteArrayAsync(url);
                 if (imageData == null || imageData.Length == 0)
                 {
                     SafeMessageBox.Show( formQuick,"🚫 Downloaded imageData is empty.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -665,7 +666,7 @@ namespace listviewQ
                     }
                     if(is_pro==true)
                     {
-                        resized = DrawProLabel(resized, 29, 16);
+                        using (Image plain = resized) resized = DrawProLabel(plain, 29, 16);
                     }
 
                     try
@@ -840,6 +841,7 @@ namespace listviewQ
                             g.DrawImage(originalImage, offsetX, offsetY, originalImage.Width, originalImage.Height);
                         }
 
+                        pictureBox.Image?.Dispose();
                         pictureBox.Image = displayImage;
                     }
                 }

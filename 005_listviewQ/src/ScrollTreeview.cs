@@ -210,6 +210,8 @@ namespace listviewQ
 					containerPanel?.Dispose();
 					trackBarPictureBox?.Dispose();
 					thumbPictureBox?.Dispose();
+					handle?.Dispose();
+					handleDw?.Dispose();
 				}
 				disposed = true;
 			}
@@ -383,14 +385,26 @@ namespace listviewQ
 
 				if (node.IsExpanded)
 				{
-					node_count += (int)node.Nodes.Count;
+					node_count += CountShown(node.Nodes);
 				}
+			}
+
+			// The children of an expanded node, with those of each expanded child in turn.
+			int CountShown(TreeNodeCollection nodes)
+			{
+				int count = nodes.Count;
+				foreach (TreeNode child in nodes)
+				{
+					if (child.IsExpanded) count += CountShown(child.Nodes);
+				}
+				return count;
 			}
 
 			int treeview_item_height = treeView.ItemHeight;
 
-			// Counts top-level nodes plus the direct children of expanded ones. Example: 5 roots,
-			// one expanded with 3 children, ItemHeight 20 gives 8 * 20 + 9 = 169.
+			// Counts every shown node: top-level nodes and the children of expanded ones at any
+			// depth. Example: 5 roots, one expanded with 3 children, ItemHeight 20 gives
+			// 8 * 20 + 9 = 169.
 			return (node_count * treeview_item_height) + cont_extr;
 		}
 	}

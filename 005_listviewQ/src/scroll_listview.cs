@@ -264,6 +264,8 @@ namespace listviewQ
                 containerPanel?.Dispose();
                 trackBarPictureBox?.Dispose();
                 thumbPictureBox?.Dispose();
+                handleUp?.Dispose();
+                handleDw?.Dispose();
             }
             disposed = true;
         }

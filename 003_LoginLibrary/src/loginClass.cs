@@ -90,8 +90,9 @@ namespace LoginLibrary
 
         /// <summary>
         /// Runs the login and then the download on thread-pool threads and awaits each without
-        /// coming back to the caller's context, so the caller's thread stays free to show the messages they send to it. The login result
-        /// string is discarded; the download runs whether or not login succeeded.
+        /// coming back to the caller's context, so the caller's thread stays free to show the
+        /// messages they send to it. The login result string is discarded; the download runs
+        /// whether or not login succeeded.
         /// </summary>
         public async Task<string> ListView_MouseClick_log(object? sender, string[] myargs, int filesize, scroll_panel pnl)
         {

@@ -136,6 +136,10 @@ public class DownloadTests
         Button button = Download(1, "expired@example.com", Password);
         Assert.Equal("Working...", button.Text);
         Assert.Empty(Directory.GetFiles(Path.Combine(root, "out1"), "*", SearchOption.AllDirectories));
+        // The logged path reports it too, and keeps the file.
+        string info = $"Product 1\nhttp://localhost:5000/download/1\n{Path.Combine(root, "1.zip")}\n{Path.Combine(root, "out1")}";
+        Assert.Equal("Login failed or unauthorized.", extract.ListView_MouseClick_log(new Button(), new[] { "expired@example.com", Password }, 0, new scroll_panel { ImageInfo = info }).Result);
+        Assert.True(File.Exists(Path.Combine(root, "1.zip")));
     }
 
     [Fact]

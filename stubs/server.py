@@ -1,6 +1,6 @@
 """Stand-in for the shop and the catalogue REST API, which can't be had here.
 
-Serves on 127.0.0.1:5000 the calls that 006_myapilib's ApiHelper (UseLocalHost) and the shop logins
+Serves on 127.0.0.1:5000 the calls that myapilib's ApiHelper (UseLocalHost) and the shop logins
 and downloads of ExtractLibrary and LoginLibrary make. Its data is an in-memory SQLite database
 built at each start from seed.sql beside this file; a product's archive is zipped from its rows.
 Start: python3 stubs/server.py   Setting: STUB_SCHEMA_PASSWORD (default "schema") for /schema.

@@ -161,14 +161,14 @@ namespace LoginLibrary
 
             bool cp = true;
 
-            // 1) pick your timeout & retry delay
+            // timeout & retry delay
             int timeoutMs = 5000;    // total wait: 5 seconds
             int retryDelayMs = 1000;    // wait 1 s between attempts
 
-            // 2) track how long we've been trying
+            // track how long we've been trying
             int elapsedMs = 0;
 
-            // 3) loop while file exists & we haven't exceeded timeout
+            // loop while file exists & we haven't exceeded timeout
             while (File.Exists(outputFilePath) && elapsedMs < timeoutMs)
             {
                 try
@@ -194,7 +194,7 @@ namespace LoginLibrary
                 break;
             }
 
-            // 4) final check & warning
+            // final check & warning
             if (File.Exists(outputFilePath))
             {
                 MessageBox.Show("Failed to delete the file after 5 seconds.");
@@ -271,7 +271,7 @@ namespace LoginLibrary
                 string url = (UseLocalHost ? "http://localhost:5000" : "https://model-shop.example") + "/account/loginCheck";
                 string urlencinput = URL_encoded(youremail, yourpass);
 
-                // Step 3: Perform Login
+                // Perform login
                 using var formData = new StringContent(urlencinput, Encoding.UTF8, "application/x-www-form-urlencoded");
                 using HttpResponseMessage response = await clienthlp._client.PostAsync(url, formData);
 

@@ -158,9 +158,6 @@ namespace LoginLibrary
 
             process_post_download(outputDirectory);
 
-
-            bool cp = true;
-
             // timeout & retry delay
             int timeoutMs = 5000;    // total wait: 5 seconds
             int retryDelayMs = 1000;    // wait 1 s between attempts
@@ -348,8 +345,7 @@ namespace LoginLibrary
                 HttpResponseMessage response = await clenthlp._client.GetAsync(redirectedUrl);
                 if (response.IsSuccessStatusCode)
                 {
-                    string content = await response.Content.ReadAsStringAsync();
-                    string shortenedString = content.Length > 20 ? content.Substring(0, 20) : content;
+                    await response.Content.ReadAsStringAsync();
                 }
                 else
                 {

@@ -119,7 +119,7 @@ namespace listviewQ
 
                 tabControl.TabPages.Add(tabPage1);
                 tabControl.TabPages.Add(tabPage2);
-                var rt = tabControl.GetTabRect(0);
+                tabControl.GetTabRect(0);
 
                 tabControl.DrawItem += DrawTabHeader;
                 tabControl.Invalidate();
@@ -389,7 +389,7 @@ namespace listviewQ
                 // Download icon logic (bottom-right)
                 if (isQuickDownload)
                 {
-                    Image tagToDraw = isDownloaded ? downloadTag : downloadTag;
+                    Image tagToDraw = downloadTag;
 
                     if (tagToDraw != null)
                     {
@@ -497,7 +497,7 @@ namespace listviewQ
                 // Writing an empty string truncates the log but keeps the file in place.
                 File.WriteAllText(logPath, string.Empty); // Truncates file to zero bytes
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -644,7 +644,7 @@ namespace listviewQ
                     pnl.Visible = false; return ;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 pnl.Visible = false;
                 return;
@@ -680,7 +680,7 @@ namespace listviewQ
                         }
                         imgpnl.BackgroundImage = resized;
                     }
-                    catch (Exception ex){ SafeMessageBox.Show( formQuick,"🚫 Backgroundimage error.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                    catch (Exception){ SafeMessageBox.Show( formQuick,"🚫 Backgroundimage error.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information); }
 
                     
                     try
@@ -695,7 +695,7 @@ namespace listviewQ
                             }
                         }
                     }
-                    catch (Exception ex) { SafeMessageBox.Show( formQuick,"Show Merge text error.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                    catch (Exception) { SafeMessageBox.Show( formQuick,"Show Merge text error.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
 
                     
                 }
@@ -793,7 +793,7 @@ namespace listviewQ
             {
                 // Control was disposed between check and invoke
             }
-            catch (InvalidOperationException ex)
+            catch (InvalidOperationException)
             {
                 // Likely handle destroyed or not created yet
             }

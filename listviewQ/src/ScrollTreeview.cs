@@ -279,7 +279,7 @@ namespace listviewQ
 				// Keeps the grab point within the thumb's height.
 				dragOffsetY = Math.Max(0, Math.Min(dragOffsetY, thumbPictureBox.Height));
 				lastMousePosition.Y = e.Y;
-				lastMousePos.Y = (int)0;
+				lastMousePos.Y = 0;
 				dragStartMousePos.Y = thumbPictureBox.Top;
 
 				if (thumbMaxTravel > 0)

@@ -381,7 +381,7 @@ namespace listviewQ
                 {
                     // Pixels of list movement per pixel of thumb movement; for example, 600 / 270
                     // ≈ 2.22.
-                    scrollRatio =  (float)scrollableRange / (float)thumbMaxTravel;
+                    scrollRatio =  (float)scrollableRange / thumbMaxTravel;
                 }
                 else
                 {
@@ -439,7 +439,7 @@ namespace listviewQ
             {
                 // Uses thumbPictureBox.Top, which was set just above, so value follows the thumb's
                 // new position.
-                value = (float)thumbPictureBox.Top / (float)thumbMaxTravel * scrollableRange;
+                value = (float)thumbPictureBox.Top / thumbMaxTravel * scrollableRange;
             }
         }
 

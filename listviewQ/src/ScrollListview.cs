@@ -87,7 +87,7 @@ namespace listviewQ
 
 			thumbPictureBox = new PictureBox();
 			thumbPictureBox.Width = 10;
-			thumbPictureBox.Height = 30;
+			thumbPictureBox.Height = thumbHeight;
 			thumbPictureBox.BackColor = Color.FromArgb(100, 100, 100);
 			trackBarPictureBox.Controls.Add(thumbPictureBox);
 			thumbPictureBox.MouseDown += thumbPictureBox_MouseDown;
@@ -159,7 +159,7 @@ namespace listviewQ
 			else
 			{
 				trackBarPictureBox.Height = visibleHeight;
-				thumbPictureBox.Height = 30;
+				thumbPictureBox.Height = thumbHeight;
 				// For example, a client height of 300 gives 270 px of travel.
 				thumbMaxTravel = visibleHeight - thumbPictureBox.Height;
 				listView.Height = contentHeight;

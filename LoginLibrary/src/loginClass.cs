@@ -336,13 +336,13 @@ namespace LoginLibrary
         }
 
 
-        private async void PerformAuthenticatedRequest(HttpClientHelper clenthlp)
+        private async void PerformAuthenticatedRequest(HttpClientHelper clienthlp)
         {
 
             string redirectedUrl = (UseLocalHost ? "http://localhost:5000" : "https://model-shop.example") + "/products/";
             try
             {
-                HttpResponseMessage response = await clenthlp._client.GetAsync(redirectedUrl);
+                HttpResponseMessage response = await clienthlp._client.GetAsync(redirectedUrl);
                 if (response.IsSuccessStatusCode)
                 {
                     await response.Content.ReadAsStringAsync();

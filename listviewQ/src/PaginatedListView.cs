@@ -19,7 +19,7 @@ namespace listviewQ
     {
        
         private static readonly object LogLock = new object();
-        private static readonly object Log_Lock = new object();
+        private static readonly object LoadImageLogLock = new object();
         private readonly HttpClient SharedHttpClient = new HttpClient();
         private readonly HttpClient http_Client = new HttpClient();
 
@@ -741,14 +741,14 @@ namespace listviewQ
 
         }
 
-        private void Log_(string message)
+        private void LogLoadImage(string message)
         {
             try
             {
                 string logPath = Path.Combine(
                     Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                         "LoadImage_log.txt");
-                lock (Log_Lock)
+                lock (LoadImageLogLock)
                 {
                     File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{Environment.NewLine}");
                 }

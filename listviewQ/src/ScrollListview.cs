@@ -223,7 +223,7 @@ namespace listviewQ
 
 			foreach (ListViewItem item in lV.Items)
 			{
-				int itemY = item.Bounds.Y; // Get the 'gone' position
+				int itemY = item.Bounds.Y; // Get the row position
 				uniqueYPositions.Add(itemY);
 			}
 

@@ -114,13 +114,13 @@ namespace listviewQ
 		}
 		private void treeView_MouseWheel(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
-			int yy = e.Delta;
+			int delta = e.Delta;
 			int _scrollableRange = scrollableRange;
 			if (_scrollableRange < 0)
 			{
 				_scrollableRange = 0;
 			}
-			if (yy <= 0)
+			if (delta <= 0)
 			{
 				// Each wheel event scrolls a fixed 30 px whatever the Delta size. Top stays
 				// between -range and 0.
@@ -134,7 +134,7 @@ namespace listviewQ
 					this.treeView.Top = -_scrollableRange;
 				}
 			}
-			else if (yy > 0)
+			else if (delta > 0)
 			{
 				int _top = this.treeView.Top + 30;
 				if (_top > -_scrollableRange && _top <= 0)

@@ -114,9 +114,9 @@ namespace listviewQ
 
             // ========= handle ============== //
             // Obtain the directory of the executing assembly
-            string rootPathe = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Combine the directory with the image file name
-            string imagePath = System.IO.Path.Combine(rootPathe, "handle.bmp");
+            string imagePath = System.IO.Path.Combine(rootPath, "handle.bmp");
             // Safety check: ensure the file exists
             if (System.IO.File.Exists(imagePath))
             {
@@ -129,7 +129,7 @@ namespace listviewQ
             {
                 MessageBox.Show("Image not found at: " + imagePath);
             }
-            string imagePath_2 = System.IO.Path.Combine(rootPathe, "handleDw.bmp");
+            string imagePath_2 = System.IO.Path.Combine(rootPath, "handleDw.bmp");
             if (System.IO.File.Exists(imagePath_2))
             {
                 // Load the image if it exists
@@ -142,7 +142,7 @@ namespace listviewQ
             // listView has no children yet, so the content height is 0, the thumb gets height 0
             // and the thumb travel is 0.
             calc_thumbMaxTravel_and_contentHeight(0, 0);
-			listView.MouseWheel += treeView_MouseWheel;
+			listView.MouseWheel += listView_MouseWheel;
 
         }
 
@@ -174,12 +174,12 @@ namespace listviewQ
             cntr.Invalidate(true);
         }
 
-		private void treeView_MouseWheel(object sender, MouseEventArgs e)
+		private void listView_MouseWheel(object sender, MouseEventArgs e)
 		{
 			
 			// Only the sign of Delta is used: each wheel event moves the list 30 px, however far
 			// the wheel turned.
-			int delt = e.Delta;
+			int delta = e.Delta;
 
 			// Calculate Control Values Based on Actual Panel and Container Sizes
 			int maxScrollValue = this.scrollableRange;
@@ -188,7 +188,7 @@ namespace listviewQ
 			if (maxScrollValue < 0)
 				maxScrollValue = 0;
 
-			if (delt <= 0)  // Image down              
+			if (delta <= 0)  // Image down              
 			{
 				int temp_listview_top = listView.Top - 30;
 				if (temp_listview_top > -maxScrollValue)
@@ -198,7 +198,7 @@ namespace listviewQ
 				else
 					listView.Top = -maxScrollValue;
 			}
-			else if (delt > 0) // Image up
+			else if (delta > 0) // Image up
 			{
 				int temp_listview_top = listView.Top + 30;
 				if ((temp_listview_top > -maxScrollValue) && (temp_listview_top <= 0))
@@ -475,9 +475,9 @@ namespace listviewQ
 				return 0; // Return zero if there are no items
 
 			// The -100 start value makes the first visible child open the first row.
-			int gone_pos = -100;
+			int row_top = -100;
 			int i = 0;
-			int k = 0;
+			int row_count = 0;
 
 			// ShowItemsUpTo resumes layout, so the Top values read below already reflect the new
 			// visibility.
@@ -492,10 +492,10 @@ namespace listviewQ
 					if (listView.Controls[i].Visible)
 					{
 						int panel_y = listView.Controls[i].Top;
-						if (panel_y != gone_pos)
+						if (panel_y != row_top)
 						{
-							k++;
-							gone_pos = panel_y;
+							row_count++;
+							row_top = panel_y;
 						}
 					}
 				}
@@ -503,8 +503,7 @@ namespace listviewQ
 
 			// For example, picSizepixel 100 and 5 rows give 5 * 138 + 3 = 693.
 			int rowHeight = picSizepixel + 31 + 7;
-			int mn = k * rowHeight + 3;
-			return mn;
+			return row_count * rowHeight + 3;
 		}
 
 		// Method to set the visibility of the first "count" child controls

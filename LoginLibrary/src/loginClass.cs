@@ -103,16 +103,16 @@ namespace LoginLibrary
             HttpClientHelper httpClient_Hlp = new HttpClientHelper();
 
            
-            Task<string>? my_task = Task.Run(async () =>
+            Task<string>? loginTask = Task.Run(async () =>
             {
                 string result = await Main_login(myargs, httpClient_Hlp);
                 return result;
             });
-            await my_task.ConfigureAwait(false);
+            await loginTask.ConfigureAwait(false);
 
 
 
-            Task<string>? myTask = Task.Run(async () =>
+            Task<string>? downloadTask = Task.Run(async () =>
             {
                 
                 string lvi_text = pnl.ImageInfo;
@@ -131,7 +131,7 @@ namespace LoginLibrary
                 return rsl;
             });
 
-            string result = await myTask.ConfigureAwait(false);
+            string result = await downloadTask.ConfigureAwait(false);
 
             return result;
         }
